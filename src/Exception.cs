@@ -33,4 +33,34 @@ namespace ValraRel
 
         }
     }
+
+    /// <summary>
+    /// An exception whose message is formatted from a format string and its arguments.
+    /// </summary>
+    [Serializable]
+    public class ExceptionFormattable : Exception
+    {
+        /// <summary>
+        /// Without arguments the format is the message as it is, so received text holding
+        /// braces is kept.
+        /// </summary>
+        public ExceptionFormattable(string format, params object[] args)
+            : base((args == null || args.Length == 0) ? format : string.Format(format, args))
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// An exception thrown when a received message holds an error keyword.
+    /// </summary>
+    [Serializable]
+    public class ErrorMessageException : Exception
+    {
+        public ErrorMessageException(string message)
+            : base(message)
+        {
+
+        }
+    }
 }

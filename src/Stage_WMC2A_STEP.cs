@@ -85,7 +85,7 @@ namespace ValraRel
             response = SendCommand("F0R");
             // Each setup step depends on the one before it, so the first error stops
             // initialization and leaves IsInitialized false.
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
@@ -93,7 +93,7 @@ namespace ValraRel
             //// Set the echo response mode to quiet (MotorBoard Only).
             //// Query if it is on or off by sending a q.
             response = SendCommand("ap0R");
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
@@ -101,21 +101,21 @@ namespace ValraRel
             //// Set the drive mode to closed loop with the encoder enabled.
             //// Query if it is on or off by sending a n.
             response = SendCommand("n2R");                        // closed loop (stepper strain gage + encoder)
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
 
             //// Set the moving current
             response = SendCommand(string.Format("m{0}R", config_WMC2A_STEP.CurrentMoving));
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
 
             //// sets the speed and acceleration       
             setSpeed(config.UserConfig.SpeedNominal);
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
@@ -138,7 +138,7 @@ namespace ValraRel
             string command = string.Format("h{0}R", enable == true ? config_WMC2A_STEP.CurrentHolding : 0);
 
             message = SendCommand(command);
-            if (m_Status.Error != Error.None)
+            if (m_Status.Error != ErrorType.None)
             {
                 return;
             }
@@ -283,7 +283,7 @@ namespace ValraRel
 
                 //// set the drive mode to closed loop with the encoder engaged
                 SendCommand("n2R");                                          // closed loop (stepper strain gage + encoder)
-                if (m_Status.Error != Error.None)
+                if (m_Status.Error != ErrorType.None)
                 {
                     return;
                 }
@@ -294,7 +294,7 @@ namespace ValraRel
                 // and StepAngle 1, this is 2048 + 15 × 256 = 5888 usteps.
                 int usteps = HOMING_TWEAK_USTEPS + (15 * fullstep);       // moves away from _M4 (counterclockwise / moves right / decreases)
                 executeMovingCommand(string.Format("P{0}R", usteps));
-                if (m_Status.Error != Error.None)
+                if (m_Status.Error != ErrorType.None)
                 {
                     return;
                 }
@@ -317,7 +317,7 @@ namespace ValraRel
                 {
                     case HomingMethod.LimitThenIndex:
                         SendCommand("N2R");                             // closed loop (encoder only)
-                        if (m_Status.Error != Error.None)
+                        if (m_Status.Error != ErrorType.None)
                         {
                             return;
                         }
@@ -326,7 +326,7 @@ namespace ValraRel
                         usteps = HOMING_TWEAK_USTEPS + (15 * fullstep);   // moves away from _M4 (counterclockwise / moves right / decreases)
                         // This searches for the encoder index over the same back-off distance.
                         executeMovingCommand(string.Format("Z{0}R", usteps));
-                        if (m_Status.Error != Error.None)
+                        if (m_Status.Error != ErrorType.None)
                         {
                             return;
                         }
@@ -334,7 +334,7 @@ namespace ValraRel
                         {
                             return;
                         }
-                        if (m_Status.Error != Error.None)
+                        if (m_Status.Error != ErrorType.None)
                         {
                             return;
                         }
@@ -343,14 +343,14 @@ namespace ValraRel
                     default:// HomingMethod.Limit
                         // set the diffuse current as the position reference
                         setPosition(0);
-                        if (m_Status.Error != Error.None)
+                        if (m_Status.Error != ErrorType.None)
                         {
                             return;
                         }
                         break;
                 }
 
-                if (m_Status.Error != Error.None)
+                if (m_Status.Error != ErrorType.None)
                 {
                     return;
                 }
