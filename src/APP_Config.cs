@@ -209,7 +209,8 @@ namespace ValraRel
 
                 case MotionControllerType.WMC2A_STEP:
                 case MotionControllerType.WMC2A_BLDC:
-                    // Both serial controller types must derive from MotionControlConfig_Serial;
+                case MotionControllerType.TMC_5130a:
+                    // The serial controller types must derive from MotionControlConfig_Serial;
                     // otherwise this cast gives null and the next access throws.
                     SerialConfig serialConfig = (MotionControlConfig as MotionControlConfig_Serial).SerialConfig;
                     if (serialConfig == null)
@@ -255,6 +256,7 @@ namespace ValraRel
 
                 case MotionControllerType.WMC2A_STEP:
                 case MotionControllerType.WMC2A_BLDC:
+                case MotionControllerType.TMC_5130a:
                     SerialConfig serialConfig = (MotionControlConfig as MotionControlConfig_Serial).SerialConfig;
                     if (serialConfig == null)
                     {

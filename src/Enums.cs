@@ -55,7 +55,9 @@ namespace ValraRel
         [Description("ControllerWMC2A_STEP")]
         WMC2A_STEP,
         [Description("ControllerWMC2A_BLDC")]
-        WMC2A_BLDC
+        WMC2A_BLDC,
+        [Description("ControllerTMC_5130a")]
+        TMC_5130a
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ namespace ValraRel
     [XmlInclude(typeof(MotionControlConfig_Simulation))]
     [XmlInclude(typeof(MotionControlConfig_WMC2A_STEP))]
     [XmlInclude(typeof(MotionControlConfig_WMC2A_BLDC))]
+    [XmlInclude(typeof(MotionControlConfig_TMC_5130a))]
     public abstract class MotionControlConfig
     {
         /// <summary>
@@ -135,5 +136,29 @@ namespace ValraRel
 
         [DisplayName("GainDerivative"), GreaterThanOrEqualToZero]
         public int GainDerivative { get; set; } = 100;
+    }
+
+    /// <summary>
+    /// The configuration of the TMC5130a controller.
+    /// </summary>
+    [Serializable]
+    public class MotionControlConfig_TMC_5130a : MotionControlConfig_ALLMotion
+    {
+        public override MotionControllerType ControllerType
+        {
+            get { return MotionControllerType.TMC_5130a; }
+        }
+
+        /// <summary>
+        /// The controller's framing is line based, with no start delimiters.
+        /// </summary>
+        public MotionControlConfig_TMC_5130a()
+        {
+            SerialConfig = new SerialConfig
+            {
+                DelimiterTxEnd = "\n",
+                DelimiterRxEnd = new List<string> { "\n" }
+            };
+        }
     }
 }

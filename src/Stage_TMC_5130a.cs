@@ -184,6 +184,10 @@ namespace ValraRel
 
 
         #region Methods
+        public Stage_TMC_5130a()
+        {
+        }
+
         public Stage_TMC_5130a(SerialPortWrapper port)
         {
             port.WaitForResponseDefault = false;
@@ -255,6 +259,8 @@ namespace ValraRel
             MotionControlConfig_ALLMotion config = (MotionControlConfig_ALLMotion)AppManager.Config.MotionControlConfig;
 
             IsInitialized = false;
+            DelimiterUtils.StartDelimiter = config.SerialConfig.DelimiterTxStart;
+            DelimiterUtils.EndDelimiter = config.SerialConfig.DelimiterTxEnd;
             // Each call builds a new wrapper. If the port does not open, Init returns with
             // IsInitialized false and IsEnabled and IsHomed left as before.
             m_SerialPortWrapper = new SerialPortWrapper(config.SerialConfig);

@@ -117,6 +117,9 @@ namespace ValraRel
                 case MotionControllerType.WMC2A_BLDC:
                     motionControlConfig = new MotionControlConfig_WMC2A_BLDC();
                     break;
+                case MotionControllerType.TMC_5130a:
+                    motionControlConfig = new MotionControlConfig_TMC_5130a();
+                    break;
                 default:
                     // Any enum value without a case here throws, so each new MotionControllerType
                     // must be added to this switch.

@@ -156,6 +156,10 @@ namespace ValraRel
                         Stage = new Stage_WMC2A_BLDC();
                         break;
 
+                    case MotionControllerType.TMC_5130a:
+                        Stage = new Stage_TMC_5130a();
+                        break;
+
                     default:
                         throw new ExceptionEnum(Config.MotionControlConfig.ControllerType);
                 }

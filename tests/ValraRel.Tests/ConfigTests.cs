@@ -46,6 +46,16 @@ namespace ValraRel.Tests
         }
 
         [Fact]
+        public void TmcConfig_SurvivesRoundTrip_WithItsLineFraming()
+        {
+            MotionControlConfig_TMC_5130a loaded = Assert.IsType<MotionControlConfig_TMC_5130a>(roundTrip(new MotionControlConfig_TMC_5130a()));
+
+            Assert.Equal(MotionControllerType.TMC_5130a, loaded.ControllerType);
+            Assert.Equal(new[] { "\n" }, loaded.SerialConfig.DelimiterRxEnd);
+            Assert.Null(loaded.SerialConfig.DelimiterTxStart);
+        }
+
+        [Fact]
         public void Encoders_GiveMicronsPerCount()
         {
             Assert.Equal(0.65, new EncoderRotary { MicronsPerRevolution = 1300, CountsPerRevolution = 2000 }.GetConversionFactor(), 10);
