@@ -61,9 +61,8 @@ namespace ValraRel
 
                 if (isUser || isGroup)
                 {
-                    // Only Allow rules are of interest, yet Deny rules are not told apart and a
-                    // Deny rule granting rights counts as permission.
-                    hasPermission = (r.FileSystemRights & rights).HasFlag(rights);
+                    // Only Allow rules grant the rights.
+                    hasPermission = r.AccessControlType == AccessControlType.Allow && (r.FileSystemRights & rights).HasFlag(rights);
                     if (hasPermission)
                     {
                         break;

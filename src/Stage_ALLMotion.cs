@@ -40,8 +40,7 @@ namespace ValraRel
         }
 
         /// <summary>
-        /// Values are the low three bits of the status byte, so only 0 to 7 can ever be produced;
-        /// BadCommand, NotInitialized and the larger values are never parsed.
+        /// Values are the low four bits of the status byte.
         /// </summary>
         protected enum ErrorType
         {
@@ -205,18 +204,19 @@ namespace ValraRel
         }
 
         /// <summary>
-        /// The enabled and homed checks only show a message; the move is still attempted
-        /// afterwards.
+        /// A stage that is not enabled or not homed is not moved; a message tells why.
         /// </summary>
         public void MoveAbsolute(int position)
         {
             if (!m_IsEnabled.HasValue || !m_IsEnabled.Value)
             {
                 MessageBox.Show("Failed in MoveAbsolute(): stage is not enabled.\n");
+                return;
             }
             if (!m_IsHomed.HasValue || !m_IsHomed.Value)
             {
                 MessageBox.Show("Failed in MoveAbsolute(): stage is not homed.\n");
+                return;
             }
 
             // Set before the move and cleared in finally, so a throwing move never leaves the
@@ -243,6 +243,7 @@ namespace ValraRel
             if (!m_IsEnabled.HasValue || !m_IsEnabled.Value)
             {
                 MessageBox.Show("Failed in MoveRelative(): stage is not enabled.\n");
+                return;
             }
 
             IsMoving = true;
@@ -573,7 +574,7 @@ namespace ValraRel
         }
 
         /// <summary>
-        /// Bit 5 of the status byte means ready and the low three bits hold the error code, e.g.
+        /// Bit 5 of the status byte means ready and the low four bits hold the error code, e.g.
         /// '`' (0x60) gives ready with no error.
         /// </summary>
         protected AllMotionStatus ParseStatusCharacter (char c)
@@ -582,7 +583,7 @@ namespace ValraRel
             Byte b = Convert.ToByte(c);
 
             bool isready = Convert.ToBoolean(b & (1 << 5));
-            ErrorType error = (ErrorType)(b & 0x07);
+            ErrorType error = (ErrorType)(b & 0x0F);
             // Every error code shows a blocking message box here on top of being returned, so
             // callers on a non-UI thread still raise dialogs.
             if (!Enum.IsDefined(typeof(ErrorType), error) || error != ErrorType.None)

@@ -66,7 +66,7 @@ namespace ValraRel
                     Properties.Resources.Initialization,
                     MessageBoxButton.OK,
                     MessageBoxImage.Hand);
-                throw new Exception();
+                return;
             }
 
             // The motor stays off while gains and limits are changed; this also clears IsHomed.

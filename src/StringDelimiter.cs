@@ -36,9 +36,8 @@ namespace ValraRel
             }
             else
             {
-                // On mismatch it resets without re-testing c against the first char, so "\r\r\n"
-                // fails to match "\r\n".
-                this.m_EnqueuingIdx = 0;
+                // On mismatch c may still start the delimiter, so "\r\r\n" matches "\r\n".
+                this.m_EnqueuingIdx = (this.Delimiter[0] == c) ? 1 : 0;
             }
             return false;
         }
@@ -60,7 +59,7 @@ namespace ValraRel
             }
             else
             {
-                this.m_DequeuingIdx = 0;
+                this.m_DequeuingIdx = (this.Delimiter[0] == c) ? 1 : 0;
             }
             return false;
         }

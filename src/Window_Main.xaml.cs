@@ -458,16 +458,14 @@ namespace ValraRel
                 return;
             }
 
-            // The language is assigned before the save prompt. On Cancel the in-memory config
-            // keeps the new value but it is not saved.
-            AppManager.Config.Language = (LanguageSupported)form.SelectedItem;
-
             if ((MessageBox.Show((ValraRel.Properties.Resources.ClickOKToSaveChanges + " " +
                 ValraRel.Properties.Resources.CloseAndRetartTheApplicationForChangesToTakeEffect),
                 caption, MessageBoxButton.OKCancel) == MessageBoxResult.Cancel))
             {
                 return;
             }
+
+            AppManager.Config.Language = (LanguageSupported)form.SelectedItem;
 
             // The new language is only read from the saved config, and it applies after a restart.
             AppManager.Config.Save();

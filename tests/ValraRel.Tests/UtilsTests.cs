@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -19,6 +20,20 @@ namespace ValraRel.Tests
             DelimiterUtils.EndDelimiter = "\r";
             Assert.Equal("/1Q\r", DelimiterUtils.Decorate("Q"));
             Assert.Equal("/1Q\r", DelimiterUtils.Decorate("/1Q\r"));
+        }
+
+        [Fact]
+        public void StringDelimiter_FindsCrLf_AlsoAfterAStrayCr_InBothPasses()
+        {
+            foreach (string text in new[] { "ab\r\n", "ab\r\r\n" })
+            {
+                StringDelimiter delimiter = new StringDelimiter("\r\n");
+                bool[] enqueued = Array.ConvertAll(text.ToCharArray(), delimiter.IsDelimiter_Enqueue);
+                bool[] dequeued = Array.ConvertAll(text.ToCharArray(), delimiter.IsDelimiter_dequeue);
+
+                Assert.Equal(new[] { text.Length - 1 }, Enumerable.Range(0, text.Length).Where(i => enqueued[i]));
+                Assert.Equal(enqueued, dequeued);
+            }
         }
 
         [Fact]
