@@ -280,6 +280,8 @@ namespace ValraRel
             // unfinished after the handler is attached.
             IsEnabled = queryEnabled();
             IsHomed   = queryHomed();
+
+            IsInitialized = true;
         }
 
         // Enable/disable the stage motion. Disabling the stage may make it possible to move
