@@ -16,10 +16,17 @@ namespace ValraRel
             public NamedIdentityReference(IdentityReference idref)
             {
                 this.IdRef = idref;
-                // Translate throws IdentityNotMappedException for a SID with no account, such as
-                // an orphaned ACL entry.
-                IdentityReference ntName = idref.Translate(typeof(NTAccount));
-                this.NTName = ntName.Value;
+                // A SID with no account, such as an orphaned ACL entry, keeps its SID string as
+                // its name.
+                try
+                {
+                    IdentityReference ntName = idref.Translate(typeof(NTAccount));
+                    this.NTName = ntName.Value;
+                }
+                catch (IdentityNotMappedException)
+                {
+                    this.NTName = idref.Value;
+                }
             }
 
             public override string ToString()
@@ -32,13 +39,14 @@ namespace ValraRel
         {
             bool hasPermission = false;
             WindowsIdentity user = WindowsIdentity.GetCurrent();
-            NamedIdentityReference userName = new NamedIdentityReference(user.Owner);
+            NamedIdentityReference userName = new NamedIdentityReference(user.User);
             List<NamedIdentityReference> groupNames = new List<NamedIdentityReference>();
             foreach (var group in user.Groups)
             {
                 var grpName = new NamedIdentityReference(group);
                 groupNames.Add(grpName);
             }
+            user.Dispose();
 
 
             foreach (FileSystemAccessRule r in directory.GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier)))
@@ -61,7 +69,12 @@ namespace ValraRel
 
                 if (isUser || isGroup)
                 {
-                    // Only Allow rules grant the rights.
+                    // A Deny rule for any of the rights refuses them; only Allow rules grant them.
+                    if (r.AccessControlType == AccessControlType.Deny && (r.FileSystemRights & rights) != 0)
+                    {
+                        hasPermission = false;
+                        break;
+                    }
                     hasPermission = r.AccessControlType == AccessControlType.Allow && (r.FileSystemRights & rights).HasFlag(rights);
                     if (hasPermission)
                     {
