@@ -190,9 +190,11 @@ namespace ValraRel
                 }
                 this.m_SerialPort.Close();
                 this.m_SerialPort.BaudRate = value;
-                // Throws if the port was closed before, since Open is called whatever the earlier
-                // state was.
-                this.m_SerialPort.Open();
+                // Only a port that was open is opened again.
+                if (isOpen)
+                {
+                    this.m_SerialPort.Open();
+                }
                 if (this.m_SerialPort.IsOpen)
                 {
                     this.m_SerialPort.DataReceived += this.SerialPort_DataReceived;
@@ -418,9 +420,8 @@ namespace ValraRel
             string result;
             try
             {
-                // Convert.ToString on a byte array returns the type name, not the content; that
-                // name is what the events and errors show.
-                string msg = Convert.ToString(bytes);
+                // Each byte becomes a char with the same code, as Write(string) sends them.
+                string msg = new string(Array.ConvertAll(bytes, Convert.ToChar));
                 this.preWrite(msg);
                 this.m_SerialPort.Write(bytes, 0, bytes.Length);
                 if (!this.WaitForResponse)
@@ -543,6 +544,10 @@ namespace ValraRel
             }
             this.Intermediates.Clear();
             this.Response = null;
+            foreach (OccurenceCounter keyword in this.m_PermanentResponseKeywords)
+            {
+                keyword.Count = 0;
+            }
             // The event is reset and the stopwatch restarted before the bytes are written, so a
             // fast reply cannot arrive before waiting starts.
             if (this.WaitForResponse)
@@ -555,6 +560,7 @@ namespace ValraRel
         private bool waitForResponse()
         {
             bool flag = false;
+            bool cancelled = false;
             bool result;
             try
             {
@@ -565,7 +571,9 @@ namespace ValraRel
             }
             catch (Exception)
             {
-                if (this.m_CancellationTokenSource.IsCancellationRequested)
+                // Noted before the source is replaced, so finally still sees the cancel.
+                cancelled = this.m_CancellationTokenSource.IsCancellationRequested;
+                if (cancelled)
                 {
                     this.m_CancellationTokenSource.Dispose();
                     this.m_CancellationTokenSource = new CancellationTokenSource();
@@ -577,7 +585,7 @@ namespace ValraRel
                 this.m_StopWatch.Stop();
                 // Only the timeout and cancel paths reset the state here; on a normal reply
                 // dispatchMessage has already done it.
-                if (flag || this.m_CancellationTokenSource.IsCancellationRequested)
+                if (flag || cancelled)
                 {
                     try
                     {
@@ -739,8 +747,7 @@ namespace ValraRel
             {
                 if (msg.Contains(keyword.Keyword))
                 {
-                    // Counts persist across commands and are never reset here, so the threshold is
-                    // reached at most once per counter unless the counter is rebuilt.
+                    // Counts start again from zero with each command (preWrite).
                     ++keyword.Count;
                     if (keyword.Count >= keyword.Occurences)
                     {
