@@ -182,6 +182,7 @@ namespace ValraRel
             DelimiterUtils.StartDelimiter = serialConfig.SerialConfig.DelimiterTxStart;
             DelimiterUtils.EndDelimiter = serialConfig.SerialConfig.DelimiterTxEnd;
 
+            m_SerialPortWrapper?.Close();
             m_SerialPortWrapper = new SerialPortWrapper(serialConfig.SerialConfig);
             // If the port failed to open, the wrapper is still kept, so derived classes must check
             // IsOpen before sending.

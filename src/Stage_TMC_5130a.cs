@@ -190,6 +190,7 @@ namespace ValraRel
 
         public Stage_TMC_5130a(SerialPortWrapper port)
         {
+            m_SerialPortWrapper = port;
             port.WaitForResponseDefault = false;
             port.AddPermanentResponseKeyword(KEYWORD_END);
             port.AddPermanentResponseKeyword(KEYWORD_STOP);
@@ -261,8 +262,9 @@ namespace ValraRel
             IsInitialized = false;
             DelimiterUtils.StartDelimiter = config.SerialConfig.DelimiterTxStart;
             DelimiterUtils.EndDelimiter = config.SerialConfig.DelimiterTxEnd;
-            // Each call builds a new wrapper. If the port does not open, Init returns with
-            // IsInitialized false and IsEnabled and IsHomed left as before.
+            // Each call closes the earlier wrapper and builds a new one. If the port does not open,
+            // Init returns with IsInitialized false and IsEnabled and IsHomed left as before.
+            m_SerialPortWrapper?.Close();
             m_SerialPortWrapper = new SerialPortWrapper(config.SerialConfig);
             if (m_SerialPortWrapper.IsOpen == false)
             {

@@ -119,8 +119,11 @@ namespace ValraRel
                 return;
             }
 
-            // An acceleration error is not checked, so initialization still succeeds.
             setAcceleration(settings.UserConfig.Acceleration);
+            if (m_Status.Error != ErrorType.None)
+            {
+                return;
+            }
 
             IsInitialized = true;
         }
@@ -378,13 +381,13 @@ namespace ValraRel
                     return;
                 }
 
-                // IsMoving stays true on every early return, since only this success path clears
-                // it.
                 IsMoving = false;
                 IsHomed = true;
             }
             finally
             {
+                // A failed homing ends the motion too.
+                IsMoving = false;
                 if (IsHomed == false)
                 {
                     MessageBox.Show(Properties.Resources.HomingFailed + "");

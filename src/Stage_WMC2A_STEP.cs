@@ -119,9 +119,12 @@ namespace ValraRel
             {
                 return;
             }
-            // The acceleration is sent last, and its error status is not checked before the stage
-            // is marked initialized.
+            // The acceleration is sent last; an error there also leaves IsInitialized false.
             setAcceleration(config.UserConfig.Acceleration);
+            if (m_Status.Error != ErrorType.None)
+            {
+                return;
+            }
 
             IsInitialized = true;
         }
@@ -359,6 +362,8 @@ namespace ValraRel
             }
             finally
             {
+                // A failed homing ends the motion too.
+                IsMoving = false;
                 if (IsHomed == false)
                 {
                     // Any path that does not reach IsHomed = true shows this message, including
