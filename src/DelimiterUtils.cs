@@ -55,15 +55,14 @@ namespace ValraRel
         public static string UnDecorate(string str)
         {
             string undecorated = str;
-            if (!String.IsNullOrEmpty(sm_StartDelimiter))
+            // Only the exact delimiter sequences are removed, so data chars at the edges stay.
+            if (!String.IsNullOrEmpty(sm_StartDelimiter) && undecorated.StartsWith(sm_StartDelimiter, StringComparison.Ordinal))
             {
-                // TrimStart removes any chars of the delimiter set, not the exact sequence, so
-                // matching data chars at the edges are lost too.
-                undecorated = undecorated.TrimStart(sm_StartDelimiter.ToCharArray());
+                undecorated = undecorated.Substring(sm_StartDelimiter.Length);
             }
-            if (!String.IsNullOrEmpty(sm_EndDelimiter))
+            if (!String.IsNullOrEmpty(sm_EndDelimiter) && undecorated.EndsWith(sm_EndDelimiter, StringComparison.Ordinal))
             {
-                undecorated = undecorated.TrimEnd(sm_EndDelimiter.ToCharArray());
+                undecorated = undecorated.Substring(0, undecorated.Length - sm_EndDelimiter.Length);
             }
             return undecorated;
         }
@@ -100,13 +99,11 @@ namespace ValraRel
         /// </summary>
         public static bool IsDecorated(string str)
         {
-            // Only checks that delimiter characters exist somewhere, not that they are at the
-            // ends.
-            if (IndexOfStartDelimiter(str) < 0)
+            if (!String.IsNullOrEmpty(sm_StartDelimiter) && !str.StartsWith(sm_StartDelimiter, StringComparison.Ordinal))
             {
                 return false;
             }
-            if (IndexOfEndDelimiter(str) < 0)
+            if (!String.IsNullOrEmpty(sm_EndDelimiter) && !str.EndsWith(sm_EndDelimiter, StringComparison.Ordinal))
             {
                 return false;
             }
