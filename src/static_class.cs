@@ -88,7 +88,7 @@ namespace ValraRel
             // create the config
             Config = Config.Load();
             // Language must be set before the error message so the right translation is chosen;
-            // SetLanguage reads Config before the null check.
+            // with no config, SetLanguage takes the thread's language.
             SetLanguage();
             if (Config == null)
             {
@@ -198,7 +198,7 @@ namespace ValraRel
 
         public static void SetLanguage()
         {
-            LanguageSupported language = Config.Language;
+            LanguageSupported language = Config?.Language ?? LanguageSupported.auto;
             if (language == LanguageSupported.auto)
             {
                 CultureInfo = System.Threading.Thread.CurrentThread.CurrentUICulture;
