@@ -295,7 +295,7 @@ namespace ValraRel
         /// <returns></returns>
         public static Config Load(string configFilename)
         {
-            Config Config;
+            Config config;
 
             // The read format must match the one Save writes; XmlWithoutSelfClosingTag falls to
             // the plain XmlSerializer reader.
@@ -307,7 +307,7 @@ namespace ValraRel
                         using (FileStream fileStream = new FileStream(configFilename, FileMode.Open))
                         {
                             System.Runtime.Serialization.Formatters.Soap.SoapFormatter soapFormatter = new System.Runtime.Serialization.Formatters.Soap.SoapFormatter();
-                            Config = soapFormatter.Deserialize(fileStream) as Config;
+                            config = soapFormatter.Deserialize(fileStream) as Config;
                         }
                         break;
 
@@ -316,7 +316,7 @@ namespace ValraRel
                         using (StreamReader sr = new StreamReader(configFilename))
                         {
                             XmlSerializer xmlSerializer = new XmlSerializer(typeof(Config));
-                            Config = xmlSerializer.Deserialize(sr) as Config;
+                            config = xmlSerializer.Deserialize(sr) as Config;
                         }
                         break;
                 }
@@ -326,21 +326,21 @@ namespace ValraRel
             else
             {
                 // create a new one
-                Config = new Config();
+                config = new Config();
                 // The new file is written once, then decoded by postDeserialize like a loaded one,
                 // which keeps the delimiters symmetric.
-                Config.Save(configFilename);
+                config.Save(configFilename);
             }
 
             // postprocessing
-            if (Config != null)
+            if (config != null)
             {
                 // A file that deserializes to null skips decoding, and the caller reports the load
                 // error.
-                Config.postDeserialize();
+                config.postDeserialize();
             }
 
-            return Config;
+            return config;
         }
 
         /// <summary>

@@ -219,9 +219,7 @@ namespace ValraRel
         {
             try
             {
-                // The value is in milliseconds, despite the variable name, since it goes straight
-                // to Thread.Sleep.
-                int periodicitySec = (int)(o as Array).GetValue(0);
+                int periodMilliSec = (int)(o as Array).GetValue(0);
                 while (sm_StatusThreadRunning == true)
                 {
                     Stage.QueryLimits();
@@ -229,7 +227,7 @@ namespace ValraRel
                     Stage.QueryEncoder();
 
                     // sleep
-                    Thread.Sleep(periodicitySec);
+                    Thread.Sleep(periodMilliSec);
                 }
             }
             catch (Exception e)

@@ -278,10 +278,10 @@ namespace ValraRel
             // is built around a closed port.
             try
             {
-                string msg0 = Properties.Resources.OpeningSerialPort + " '" + this.m_SerialPort.PortName + "'";
+                string msg = Properties.Resources.OpeningSerialPort + " '" + this.m_SerialPort.PortName + "'";
                 Logger.AddLine();
-                Logger.Log(msg0);
-                DebugStepper.ShowMessage(msg0);
+                Logger.Log(msg);
+                DebugStepper.ShowMessage(msg);
                 this.m_SerialPort.Open();
             }
             catch (UnauthorizedAccessException)
@@ -308,10 +308,10 @@ namespace ValraRel
             }
             if (this.m_SerialPort.IsOpen)
             {
-                string msg0 = Properties.Resources.SerialPortOpened + ".";
+                string msg = Properties.Resources.SerialPortOpened + ".";
                 Logger.AddLine();
-                Logger.Log(msg0);
-                DebugStepper.ShowMessage(msg0);
+                Logger.Log(msg);
+                DebugStepper.ShowMessage(msg);
                 this.m_SerialPort.DataReceived += this.SerialPort_DataReceived;
             }
             // Whole seconds only; for example TimeoutSeconds = 5 gives 00:00:05.
@@ -364,8 +364,7 @@ namespace ValraRel
         /// </summary>
         public string Write(string msg, params object[] args)
         {
-            string msg2 = (args == null) ? msg : string.Format(msg, args);
-            return this.Write(msg2);
+            return this.Write((args == null) ? msg : string.Format(msg, args));
         }
 
         public string Write(string msg)
@@ -559,15 +558,12 @@ namespace ValraRel
 
         private bool waitForResponse()
         {
-            bool flag = false;
+            bool timedOut = false;
             bool cancelled = false;
-            bool result;
             try
             {
-                // Wait returns false on timeout, so flag is true on timeout; cancellation throws
-                // OperationCanceledException.
-                flag = !this.m_EventSlim.Wait(this.Timeout, this.m_CancellationTokenSource.Token);
-                result = flag;
+                // Wait returns false on timeout; cancellation throws OperationCanceledException.
+                timedOut = !this.m_EventSlim.Wait(this.Timeout, this.m_CancellationTokenSource.Token);
             }
             catch (Exception)
             {
@@ -585,7 +581,7 @@ namespace ValraRel
                 this.m_StopWatch.Stop();
                 // Only the timeout and cancel paths reset the state here; on a normal reply
                 // dispatchMessage has already done it.
-                if (flag || cancelled)
+                if (timedOut || cancelled)
                 {
                     try
                     {
@@ -599,7 +595,7 @@ namespace ValraRel
                     }
                 }
             }
-            return result;
+            return timedOut;
         }
 
         private string postWrite(bool responseTimeoutError, string msg)
@@ -781,21 +777,21 @@ namespace ValraRel
             }
             // Keeps the text after the last start delimiter; for ">a>b\r" with ">" this gives
             // "b\r".
-            int num = msg.LastIndexOf(this.m_DelimiterStart);
-            if (num < 0)
+            int index = msg.LastIndexOf(this.m_DelimiterStart);
+            if (index < 0)
             {
-                num = 0;
+                index = 0;
             }
             else
             {
-                num += this.m_DelimiterStart.Length;
+                index += this.m_DelimiterStart.Length;
             }
-            return msg.Substring(num);
+            return msg.Substring(index);
         }
 
         private string TrimDelimiterEnd(string msg)
         {
-            int num = msg.Length;
+            int index = msg.Length;
             foreach (StringDelimiter delimiterObj in this.m_DelimiterEnd)
             {
                 string delimiter = delimiterObj.Delimiter;
@@ -807,17 +803,17 @@ namespace ValraRel
                 {
                     return msg;
                 }
-                // Cuts at the earliest of the last positions of the end delimiters; num of 0
+                // Cuts at the earliest of the last positions of the end delimiters; an index of 0
                 // leaves the message unchanged.
-                int n = msg.LastIndexOf(delimiter);
-                if (n >= 0 && n < num)
+                int lastIndex = msg.LastIndexOf(delimiter);
+                if (lastIndex >= 0 && lastIndex < index)
                 {
-                    num = n;
+                    index = lastIndex;
                 }
             }
-            if (num > 0)
+            if (index > 0)
             {
-                msg = msg.Remove(num);
+                msg = msg.Remove(index);
             }
             return msg;
         }
@@ -889,10 +885,10 @@ namespace ValraRel
                 {
                     return;
                 }
-                int num = this.queueData(bytesToRead);
+                int messageCount = this.queueData(bytesToRead);
                 // One parse per delimiter found, so a partial message stays queued for the next
                 // DataReceived.
-                while (num-- > 0)
+                while (messageCount-- > 0)
                 {
                     string msg;
                     MessageType messageType = this.parseData(out msg);

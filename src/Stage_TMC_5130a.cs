@@ -210,15 +210,15 @@ namespace ValraRel
             // A reply such as "_STOP_5" splits into "", "STOP" and "5", giving three parts and the
             // error code 5. Any other part count is reported and ignored, and IsMoving is left
             // unchanged.
-            string[] splitColon = str.Split('_');
-            if (splitColon.Length != 3)
+            string[] parts = str.Split('_');
+            if (parts.Length != 3)
             {
                 MessageBox.Show($"Failed to parse message: {str}");
                 return;
             }
 
             int result = -1;
-            if (int.TryParse(splitColon[2], out result) == false)
+            if (int.TryParse(parts[2], out result) == false)
             {
                 MessageBox.Show($"Failed to parse message: {str}");
                 return;

@@ -42,27 +42,26 @@ namespace ValraRel
         /// <summary>
         /// 생성자
         /// </summary>
-        /// <param name="e">enum 변수</param>
+        /// <param name="value">enum 변수</param>
         /// <param name="caption">캡션 테이블 Div 값</param>
         /// <param name="text">텍스트</param>
         public ViewModel_ComboBox
-            (System.Enum e, string caption, string text)
+            (System.Enum value, string caption, string text)
         {
             ViewModel_Title = caption;
             ViewModel_Label = text;
-            ViewModel_EnumValue = e;
+            ViewModel_EnumValue = value;
 
             // GetType on a null enum value throws NullReferenceException, so this constructor
             // needs a non-null value; its runtime type decides which enum's members fill the list.
-            var t = ViewModel_EnumValue.GetType();
+            var enumType = ViewModel_EnumValue.GetType();
             ViewModel_EnumDescriptorList = new List<ViewModel_EnumDescriptor>();
 
             // Enum.GetValues returns members sorted by underlying value, so list positions follow
             // numeric order, not declaration order; aliased members appear once per name.
-            foreach (var s in Enum.GetValues(t))
+            foreach (Enum member in Enum.GetValues(enumType))
             {
-                var x = new ViewModel_EnumDescriptor((Enum)s);
-                ViewModel_EnumDescriptorList.Add(x);
+                ViewModel_EnumDescriptorList.Add(new ViewModel_EnumDescriptor(member));
             }
         }
 
@@ -83,15 +82,15 @@ namespace ValraRel
 
             ViewModel_Title = caption;
             ViewModel_Label = (text);
-            var k = Enum.GetValues(enumType);
+            var values = Enum.GetValues(enumType);
 
             // An out-of-range index (negative, or at least the member count) leaves the selection
             // null instead of throwing, so callers and bindings must handle no selection.
-            if(idx >= 0 && idx < k.Length)
+            if(idx >= 0 && idx < values.Length)
             {
                 // The index counts positions in the sorted member array, not underlying values:
                 // for members valued 0, 5, 10, index 1 selects the member valued 5.
-                ViewModel_EnumValue = k.GetValue(idx) as Enum;
+                ViewModel_EnumValue = values.GetValue(idx) as Enum;
             } else
             {
                 ViewModel_EnumValue = null;
@@ -99,10 +98,9 @@ namespace ValraRel
 
             ViewModel_EnumDescriptorList = new List<ViewModel_EnumDescriptor>();
             
-            foreach (var o in Enum.GetValues(enumType))
+            foreach (Enum member in Enum.GetValues(enumType))
             {
-                var x = new ViewModel_EnumDescriptor((Enum)o);
-                ViewModel_EnumDescriptorList.Add(x);
+                ViewModel_EnumDescriptorList.Add(new ViewModel_EnumDescriptor(member));
             }
         }
         #endregion
