@@ -13,7 +13,7 @@ namespace ValraRel
     {
         #region Constants
         /// <summary>
-        /// Not referenced by the shown code; the homing here uses a fixed step count instead.
+        /// Not referenced; the homing uses fixed step counts instead.
         /// </summary>
         protected const int HOMING_REVOLUTION = 15; //if a revolution is 1.3mm, 10mm = 7.7 revulotions
         /// <summary>
@@ -167,7 +167,7 @@ namespace ValraRel
         /// </summary>
         public virtual void Init()
         {
-            MotionControlConfig_ALLMotion serialConfig = (MotionControlConfig_ALLMotion)AppManager.Config.MotionControlConfig;
+            MotionControlConfig_ALLMotion motionControlConfig = (MotionControlConfig_ALLMotion)AppManager.Config.MotionControlConfig;
 
             IsInitialized = false;
 
@@ -179,11 +179,11 @@ namespace ValraRel
 
             // Delimiters are static, so the last Init to run decides framing for every command
             // sent afterwards.
-            DelimiterUtils.StartDelimiter = serialConfig.SerialConfig.DelimiterTxStart;
-            DelimiterUtils.EndDelimiter = serialConfig.SerialConfig.DelimiterTxEnd;
+            DelimiterUtils.StartDelimiter = motionControlConfig.SerialConfig.DelimiterTxStart;
+            DelimiterUtils.EndDelimiter = motionControlConfig.SerialConfig.DelimiterTxEnd;
 
             m_SerialPortWrapper?.Close();
-            m_SerialPortWrapper = new SerialPortWrapper(serialConfig.SerialConfig);
+            m_SerialPortWrapper = new SerialPortWrapper(motionControlConfig.SerialConfig);
             // If the port failed to open, the wrapper is still kept, so derived classes must check
             // IsOpen before sending.
             if (m_SerialPortWrapper.IsOpen)
@@ -406,30 +406,28 @@ namespace ValraRel
 
         protected bool queryEnabled()
         {
-            var settings = AppManager.Config;
             string response = SendCommand("?h");
             // Every reply starts with the status character, which has already been parsed into
             // m_Status and must be stripped before parsing the number.
             response = response.Remove(0, 1); //remove the ACK char at the beginning
     
-            int num = Int32.Parse(response);
+            int enabled = Int32.Parse(response);
 
             string str = (Properties.Resources.Response ?? String.Empty) + " = " + response + "\n"
                 + String.Format("isready = {0}\n", m_Status.IsReady)
                 + String.Format("error = {0}\n", m_Status.Error)
-                + String.Format("enabled = {0}\n", num);
+                + String.Format("enabled = {0}\n", enabled);
             Logger.AddLine();
             Logger.Log(str);
 
             DebugStepper.ShowMessage (str);
 
             // Any positive value counts as enabled; zero or a negative value counts as disabled.
-            return ((num > 0) ? true : false);
+            return ((enabled > 0) ? true : false);
         }
 
         protected virtual int? queryPosition()
         {
-            var settings = AppManager.Config;
             string response = SendCommand("?0");
             response = response.Remove(0, 1); //remove the ACK char at the beginning
 
@@ -439,7 +437,6 @@ namespace ValraRel
 
         protected virtual int? queryEncoder()
         {
-            var settings = AppManager.Config;
             string response = SendCommand("?8");
             response = response.Remove(0, 1); //remove the ACK char at the beginning
 
@@ -470,22 +467,21 @@ namespace ValraRel
             const int out_opto1 = 2;
             const int out_opto2 = 3;
 
-            var settings = AppManager.Config;
             string response = SendCommand("?4");
             response = response.Remove(0, 1); //remove the ACK char at the beginning
 
-            int num = Convert.ToInt32(response);
+            int inputs = Convert.ToInt32(response);
 
-            string binary = Convert.ToString(num, 2);
+            string binary = Convert.ToString(inputs, 2);
 
             // For example, inputs = 12 (binary 1100) gives true for both bits 2 and 3.
-            bool optic_low = Convert.ToBoolean(num & (1 << out_opto1));
-            bool optic_high = Convert.ToBoolean(num & (1 << out_opto2));
+            bool optic_low = Convert.ToBoolean(inputs & (1 << out_opto1));
+            bool optic_high = Convert.ToBoolean(inputs & (1 << out_opto2));
 
             string str = (Properties.Resources.Response ?? String.Empty) + " = " + response + "\n"
                        + String.Format("isready = {0}\n", m_Status.IsReady)
                        + String.Format("error = {0}\n", m_Status.Error)
-                       + String.Format("inputs = {0} [binary = {1}]\n", num, binary)
+                       + String.Format("inputs = {0} [binary = {1}]\n", inputs, binary)
                        + String.Format("Opto #1 (bit No.{0}) = {1}\n", out_opto1, optic_low)
                        + String.Format("Opto #2 (bit No.{0}) = {1}\n", out_opto2, optic_high);
             Logger.AddLine();
@@ -507,8 +503,6 @@ namespace ValraRel
         /// </summary>
         protected void executeMovingCommand(string str)
         {
-            var settings = AppManager.Config;
-
             str = DelimiterUtils.Decorate(str);
 
             string strMsg = (Properties.Resources.Command ?? String.Empty)
@@ -547,8 +541,6 @@ namespace ValraRel
 
         protected string SendCommand(string str)
         {
-            var settings = AppManager.Config;
-
             str = DelimiterUtils.Decorate(str);
 
             string strMsg = (Properties.Resources.Command ?? String.Empty)

@@ -234,8 +234,6 @@ namespace ValraRel
 
         protected override int? queryPosition()
         {
-            var settings = AppManager.Config;
-
             // The base returns raw counts, so this converts them with inversion; on a parse
             // failure the base throws rather than returning null.
             int? enc_raw = base.queryPosition();

@@ -135,12 +135,11 @@ namespace ValraRel
         /// <param name="enable">The de-energize command if set to false.</param>
         public override void Enable(bool enable)
         {
-            string message;
             MotionControlConfig_WMC2A_STEP config_WMC2A_STEP = AppManager.Config.MotionControlConfig as MotionControlConfig_WMC2A_STEP;
             // A holding current of 0 de-energizes the coils.
             string command = string.Format("h{0}R", enable == true ? config_WMC2A_STEP.CurrentHolding : 0);
 
-            message = SendCommand(command);
+            SendCommand(command);
             if (m_Status.Error != ErrorType.None)
             {
                 return;
@@ -217,7 +216,6 @@ namespace ValraRel
 
         protected override int? queryPosition()
         {
-            Config config = AppManager.Config;
             int? usteps = base.queryPosition();
             if (usteps == null)
             {
