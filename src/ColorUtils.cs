@@ -10,13 +10,7 @@ namespace ValraRel
         /// </summary>
         public static Color GetComplement(Color color)
         {
-            byte r = color.R;
-            byte g = color.G;
-            byte b = color.B;
-            r = (byte)(255 - r);
-            g = (byte)(255 - g);
-            b = (byte)(255 - b);
-            return Color.FromRgb(r, g, b);
+            return Color.FromRgb((byte)(255 - color.R), (byte)(255 - color.G), (byte)(255 - color.B));
         }
 
     }

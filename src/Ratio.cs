@@ -20,7 +20,7 @@ namespace ValraRel
             ratio = new Ratio(Double.NaN);
             if (s.Contains("/"))
             {
-                var parts = s.ToString().Split('/');
+                var parts = s.Split('/');
                 if (parts.Length != 2)
                 {
                     return false;
@@ -86,7 +86,7 @@ namespace ValraRel
             {
                 return this.Numerator;
             }
-            return (double)this.Numerator / this.Denominator;
+            return this.Numerator / this.Denominator;
         }
 
         public override string ToString()
