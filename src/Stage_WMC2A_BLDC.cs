@@ -341,16 +341,14 @@ namespace ValraRel
                     // Homing method: redefine the zero position (after the eventual deceleration due to the speed).
 
                     //encoder reset on Z
-                    string response = SendCommand("N2R");
+                    SendCommand("N2R");
                     if (m_Status.Error != ErrorType.None)
                     {
                         return;
                     }
 
                     // Searches up to one revolution for the encoder index pulse.
-                    int step = ENCODER_PER_REV;
-                    response = String.Format("Z{0}R", step);
-                    executeMovingCommand(response);
+                    executeMovingCommand(String.Format("Z{0}R", ENCODER_PER_REV));
                     if (m_Status.Error != ErrorType.None)
                     {
                         return;
