@@ -505,12 +505,12 @@ namespace ValraRel
         {
             str = DelimiterUtils.Decorate(str);
 
-            string strMsg = (Properties.Resources.Command ?? String.Empty)
+            string commandMsg = (Properties.Resources.Command ?? String.Empty)
                + " = " + str + "\n";
             Logger.AddLine();
-            Logger.Log(strMsg);
+            Logger.Log(commandMsg);
 
-            DebugStepper.ShowMessage(strMsg);
+            DebugStepper.ShowMessage(commandMsg);
 
             string response = m_SerialPortWrapper.Write(str);
             // An empty reply throws here, because index 0 does not exist.
@@ -529,39 +529,39 @@ namespace ValraRel
                 time += 250;
             }
 
-            string strMsg2 = (Properties.Resources.MotionComplete ?? String.Empty) + ":\n"
+            string completionMsg = (Properties.Resources.MotionComplete ?? String.Empty) + ":\n"
                + String.Format("isready = {0}\n", m_Status.IsReady)
                + String.Format("error = {0}\n", m_Status.Error)
                + String.Format("{0} = {1}\n", Properties.Resources.Time, time);
             Logger.AddLine();
-            Logger.Log(strMsg2);
+            Logger.Log(completionMsg);
 
-            DebugStepper.ShowMessage(strMsg2);
+            DebugStepper.ShowMessage(completionMsg);
         }
 
         protected string SendCommand(string str)
         {
             str = DelimiterUtils.Decorate(str);
 
-            string strMsg = (Properties.Resources.Command ?? String.Empty)
+            string commandMsg = (Properties.Resources.Command ?? String.Empty)
                 + " = " + str + "\n";
             Logger.AddLine();
-            Logger.Log(strMsg);
+            Logger.Log(commandMsg);
 
-            DebugStepper.ShowMessage(strMsg);
+            DebugStepper.ShowMessage(commandMsg);
 
             string response = m_SerialPortWrapper.Write(str);
             // Every reply must carry a status character first; this also replaces m_Status for any
             // caller that checks it after the call.
             m_Status = ParseStatusCharacter(response[0]);
 
-            string strMsg2 = (Properties.Resources.Response ?? String.Empty) + " = " + response + "\n"
+            string responseMsg = (Properties.Resources.Response ?? String.Empty) + " = " + response + "\n"
                 + String.Format("isready = {0}\n", m_Status.IsReady)
                 + String.Format("error = {0}\n", m_Status.Error);
             Logger.AddLine();
-            Logger.Log(strMsg2);
+            Logger.Log(responseMsg);
 
-            DebugStepper.ShowMessage(strMsg2);
+            DebugStepper.ShowMessage(responseMsg);
 
             return response;
         }
